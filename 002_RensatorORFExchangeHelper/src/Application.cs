@@ -4,6 +4,7 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.IO;
 using Microsoft.Win32;
+using Rensator.ORF.TransportAgents;
 
 namespace Rensator.ORF.ExchangeHelper
 {

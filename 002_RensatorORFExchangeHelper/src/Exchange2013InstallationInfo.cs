@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using Rensator.ORF.TransportAgents;
 
 namespace Rensator.ORF.ExchangeHelper
 {
