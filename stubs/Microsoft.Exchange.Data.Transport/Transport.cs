@@ -56,10 +56,6 @@ namespace Microsoft.Exchange.Data.Transport
 
         public string StatusCode { get { return statusCode; } }
 
-        public string EnhancedStatusCode { get { return enhancedStatusCode; } }
-
-        public string[] StatusText { get { return statusText; } }
-
         /// <summary>
         /// Lines are joined by CRLF; every line but the last has "NNN-", the last "NNN " or the bare code,
         /// and all lines carry the same code.

@@ -39,8 +39,6 @@ namespace System.Management.Automation
             this.exception = exception;
         }
 
-        public Exception Exception { get { return exception; } }
-
         public override string ToString()
         {
             return exception.Message;
@@ -62,13 +60,13 @@ namespace System.Management.Automation
     {
         public abstract string Name { get; }
 
-        public abstract object Value { get; set; }
+        public abstract object Value { get; }
     }
 
     public class PSNoteProperty : PSPropertyInfo
     {
         private readonly string name;
-        private object value;
+        private readonly object value;
 
         public PSNoteProperty(string name, object value)
         {
@@ -78,7 +76,7 @@ namespace System.Management.Automation
 
         public override string Name { get { return name; } }
 
-        public override object Value { get { return value; } set { this.value = value; } }
+        public override object Value { get { return value; } }
     }
 
     public class PSMemberInfoCollection<T> where T : PSPropertyInfo

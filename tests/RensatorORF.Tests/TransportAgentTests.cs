@@ -181,17 +181,17 @@ namespace Rensator.ORF.Tests
         {
             OrfServiceDouble service = new OrfServiceDouble();
             ServerProxy proxy = Proxy(service);
-            SmtpSession session = TestEnvironment.Session(AuthenticationSource.Organization);
+            SmtpSession session = TestEnvironment.Session(AuthenticationSource.Anonymous);
             MailItem mail = TestEnvironment.Mail("alice@example.org", "bob@example.com", "carol@partner.net");
 
             Assert.Null(proxy.EventBeforeArrival(new BeforeArrivalEventProperties(new RcptCommandEventArgs(session, mail, new RoutingAddress("bob@example.com")))));
-            Assert.Equal(new object[] { "5", true, "MSEXCHANGE", "mail.example.net", "127.0.0.1", 1, true, "alice@example.org", "bob@example.com" }, service.Received);
+            Assert.Equal(new object[] { "5", true, "MSEXCHANGE", "mail.example.net", "127.0.0.1", 0, true, "alice@example.org", "bob@example.com" }, service.Received);
 
             using (OnArrivalEventProperties props = new OnArrivalEventProperties(new EndOfDataEventArgs(session, mail)))
             {
                 proxy.EventOnArrival(props);
             }
-            Assert.Equal(new object[] { "5", true, "MSEXCHANGE", "127.0.0.1", "mail.example.net", "alice@example.org", 1, true,
+            Assert.Equal(new object[] { "5", true, "MSEXCHANGE", "127.0.0.1", "mail.example.net", "alice@example.org", 0, true,
                                         "<1@example.org>", "Quarterly figures", (ulong)TestEnvironment.MIME.Length }, service.Received.Take(11));
             Assert.Equal(new object[] { "bob@example.com", "carol@partner.net" }, service.Received.Skip(13));
 
