@@ -78,10 +78,10 @@ namespace Rensator.ORF.Tests
         [Theory]
         [InlineData("", "HubTransport", "Hub", false)]
         [InlineData("HubTransportRole", "HubTransport", "Hub", false)]
-        [InlineData("FrontendTransportRole", "FrontEndTransport", "FrontEnd", true)]
+        [InlineData("FrontendTransportRole", "FrontEndTransport", null, true)]
         [InlineData("FrontendTransportRole,HubTransportRole", "Both", "Hub", true)]
         [InlineData("EdgeTransportRole", "HubTransport", "Edge", false)]
-        public void InstallPutsTheAgentsWhereTheRolesNeedThem(string roles, string serviceToRestart, string hubService, bool frontEnd)
+        public void InstallPutsTheAgentsWhereTheRolesNeedThem(string roles, string serviceToRestart, string threeAgentsService, bool frontEnd)
         {
             TestEnvironment.SetRoles(roles.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             string binary = Path.Combine(Path.GetDirectoryName(typeof(HelperProgram).Assembly.Location), (roles == "") ? "orftagent.dll" : "orftagent15.dll");
@@ -90,12 +90,16 @@ namespace Rensator.ORF.Tests
 
             Assert.Equal("OK\n" + serviceToRestart + "\n", Run("-o", "-i"));
 
-            string[] hubAgents = Agents(hubService);
-            if (roles != "FrontendTransportRole")
+            string[] agents = Agents(threeAgentsService ?? "Hub");
+            if (threeAgentsService == null)
             {
-                Assert.Equal(new[] { RECEIVE, SIGNING, ROUTING }, hubAgents.Select(agent => agent.Split(';')[0]));
-                Assert.Equal(receive, hubAgents[0]);
-                Assert.Equal(routing, hubAgents[2]);
+                Assert.Empty(agents);
+            }
+            else
+            {
+                Assert.Equal(new[] { RECEIVE, SIGNING, ROUTING }, agents.Select(agent => agent.Split(';')[0]));
+                Assert.Equal(receive, agents[0]);
+                Assert.Equal(routing, agents[2]);
             }
             Assert.Equal(frontEnd ? new[] { receive } : new string[0], Agents("FrontEnd"));
             // Exchange creates the factories by these names from orftagent.dll.
