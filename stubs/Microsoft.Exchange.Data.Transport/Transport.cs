@@ -44,14 +44,12 @@ namespace Microsoft.Exchange.Data.Transport
         private static readonly Regex LinePattern = new Regex(@"^([2-5][0-9]{2})([ -]|$)(?:([245]\.[0-9]{1,3}\.[0-9]{1,3})(?: |$))?(.*)$");
 
         private readonly string statusCode;
-        private readonly string enhancedStatusCode;
-        private readonly string[] statusText;
+        private readonly string text;
 
-        private SmtpResponse(string statusCode, string enhancedStatusCode, string[] statusText)
+        private SmtpResponse(string statusCode, string text)
         {
             this.statusCode = statusCode;
-            this.enhancedStatusCode = enhancedStatusCode;
-            this.statusText = statusText;
+            this.text = text;
         }
 
         public string StatusCode { get { return statusCode; } }
@@ -70,9 +68,7 @@ namespace Microsoft.Exchange.Data.Transport
             }
 
             string[] lines = text.Split(new string[] { "\r\n" }, StringSplitOptions.None);
-            string[] lineTexts = new string[lines.Length];
             string code = null;
-            string enhancedCode = null;
 
             for (int i = 0; i < lines.Length; i++)
             {
@@ -85,31 +81,15 @@ namespace Microsoft.Exchange.Data.Transport
                 }
 
                 code = match.Groups[1].Value;
-                if (enhancedCode == null && match.Groups[3].Success)
-                {
-                    enhancedCode = match.Groups[3].Value;
-                }
-                lineTexts[i] = match.Groups[4].Value;
             }
 
-            response = new SmtpResponse(code, enhancedCode ?? string.Empty, lineTexts);
+            response = new SmtpResponse(code, text);
             return true;
         }
 
         public override string ToString()
         {
-            if (statusText == null)
-            {
-                return string.Empty;
-            }
-
-            string[] lines = new string[statusText.Length];
-            for (int i = 0; i < statusText.Length; i++)
-            {
-                string enhancedPart = string.IsNullOrEmpty(enhancedStatusCode) ? string.Empty : enhancedStatusCode + " ";
-                lines[i] = statusCode + ((i < statusText.Length - 1) ? "-" : " ") + enhancedPart + statusText[i];
-            }
-            return string.Join("\r\n", lines);
+            return text ?? string.Empty;
         }
     }
 
