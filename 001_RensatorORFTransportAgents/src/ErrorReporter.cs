@@ -42,8 +42,8 @@ namespace Rensator.ORF.TransportAgents
                 {
                     try
                     {
-                        reported = true;
                         server.ReportError(severity, invokingEvent, relatedIP, heloDomain, emailMessageID, emailSubject, envelopeSender, envelopeRecipients, message);                        
+                        reported = true;
                     }
                     finally
                     {

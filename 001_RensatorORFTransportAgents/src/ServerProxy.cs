@@ -318,7 +318,7 @@ namespace Rensator.ORF.TransportAgents
                 for (int i = 7; i < varValues.Length; i++) {
                     returnValue.NewRecipientList.Add(Convert.ToString(varValues[i]));
                 }
-            } else if (rawActionsInfo is DBNull) { // Server return NULL and does not request any actions.
+            } else if (rawActionsInfo == null || rawActionsInfo is DBNull) { // Server return NULL and does not request any actions.
                 // Nothing requested.
                 return null;
             } else { // Unanticipated type.

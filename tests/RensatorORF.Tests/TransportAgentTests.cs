@@ -223,6 +223,8 @@ namespace Rensator.ORF.Tests
 
             service.Answer = DBNull.Value;
             Assert.Null(proxy.EventBeforeArrival(props));
+            service.Answer = null;
+            Assert.Null(proxy.EventBeforeArrival(props));
 
             service.Answer = "unexpected";
             Assert.Contains("System.String", Assert.Throws<VSAgentException>(() => proxy.EventBeforeArrival(props)).Message);
