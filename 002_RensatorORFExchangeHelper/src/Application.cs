@@ -388,7 +388,7 @@ namespace Rensator.ORF.ExchangeHelper
         /// <summary>
         /// Removes the agents that InstallORFAgent registers for the detected role. The role blocks
         /// are separate ifs, so Hybrid runs both the FrontEndTransport block and the HubTransport
-        /// block, in that order.
+        /// block, in that order; the HubTransport block only if the FrontEndTransport one succeeded.
         /// </summary>
         public bool UninstallORFAgent(out string errorMessage, out ExchangeService serviceToBeRestarted)
         {
@@ -422,7 +422,7 @@ namespace Rensator.ORF.ExchangeHelper
                 }
             }
 
-            if (this.exchange2013InstallationType == Exchange2013InstallationType.MailboxServerRole || this.exchange2013InstallationType == Exchange2013InstallationType.Hybrid)
+            if (errorMessage == string.Empty && (this.exchange2013InstallationType == Exchange2013InstallationType.MailboxServerRole || this.exchange2013InstallationType == Exchange2013InstallationType.Hybrid))
             {
                 errorMessage = UninstallAgent(ORF_SMTPRECEIVE_AGENT_IDENTITY, ExchangeTransportServiceScope.HubTransport);
 
@@ -540,24 +540,24 @@ namespace Rensator.ORF.ExchangeHelper
                 }
             }
 
-            if (this.exchange2013InstallationType == Exchange2013InstallationType.None)
+            if (errorMessage == string.Empty && this.exchange2013InstallationType == Exchange2013InstallationType.None)
             {
                 errorMessage = GetAgentStatus(ORF_SMTPRECEIVEEND_AGENT_IDENTITY, smtpEndReceiveAgentProps, ExchangeTransportServiceScope.Unspecified);
             }
 
-            if (this.exchange2013InstallationType == Exchange2013InstallationType.MailboxServerRole)
+            if (errorMessage == string.Empty && this.exchange2013InstallationType == Exchange2013InstallationType.MailboxServerRole)
             {
                 errorMessage = GetAgentStatus(ORF_SMTPRECEIVEEND_AGENT_IDENTITY, smtpEndReceiveAgentProps, ExchangeTransportServiceScope.HubTransport);
             }
 
-            if (this.exchange2013InstallationType == Exchange2013InstallationType.EdgeTransportServerRole)
+            if (errorMessage == string.Empty && this.exchange2013InstallationType == Exchange2013InstallationType.EdgeTransportServerRole)
             {
                 errorMessage = GetAgentStatus(ORF_SMTPRECEIVEEND_AGENT_IDENTITY, smtpEndReceiveAgentProps, ExchangeTransportServiceScope.EdgeTransport);
             }
 
             // On Hybrid the inbound signing agent is looked up only in HubTransport, matching
             // where InstallORFAgent puts it.
-            if (this.exchange2013InstallationType == Exchange2013InstallationType.Hybrid)
+            if (errorMessage == string.Empty && this.exchange2013InstallationType == Exchange2013InstallationType.Hybrid)
             {
                 errorMessage = GetAgentStatus(ORF_SMTPRECEIVEEND_AGENT_IDENTITY, smtpEndReceiveAgentProps, ExchangeTransportServiceScope.HubTransport);
             }
@@ -652,9 +652,10 @@ namespace Rensator.ORF.ExchangeHelper
             return (errorMessage == string.Empty);
         }
         /// <summary>
-        /// Sets the receive agent to priority 1 and the routing agent to 2. Without v15 roles both
-        /// go to the Unspecified scope. Otherwise both go to HubTransport, and the receive agent
-        /// also goes to FrontEndTransport. A failing call skips the ones after it.
+        /// Sets the receive agent to priority 1 and the routing agent to 2 in the scopes where
+        /// InstallORFAgent puts them: Unspecified without v15 roles, EdgeTransport on Edge and
+        /// HubTransport on Mailbox and Hybrid; the receive agent also in FrontEndTransport on
+        /// ClientAccess and Hybrid. A failing call skips the ones after it.
         /// </summary>
         public bool SetTopPriority(out string errorMessage)
         {
@@ -662,10 +663,15 @@ namespace Rensator.ORF.ExchangeHelper
 
             try
             {
-                psInterface.SetTransportAgentPriority(ORF_SMTPRECEIVE_AGENT_IDENTITY, ORF_SMTPRECEIVE_AGENT_PRIORITY, this.exchange2013InstallationType == Exchange2013InstallationType.None ? ExchangeTransportServiceScope.Unspecified : ExchangeTransportServiceScope.HubTransport);
-                psInterface.SetTransportAgentPriority(ORF_ROUTING_AGENT_IDENTITY, ORF_ROUTING_AGENT_PRIORITY, this.exchange2013InstallationType == Exchange2013InstallationType.None ? ExchangeTransportServiceScope.Unspecified : ExchangeTransportServiceScope.HubTransport);
+                ExchangeTransportServiceScope scope = this.exchange2013InstallationType == Exchange2013InstallationType.None ? ExchangeTransportServiceScope.Unspecified : (this.exchange2013InstallationType == Exchange2013InstallationType.EdgeTransportServerRole ? ExchangeTransportServiceScope.EdgeTransport : ExchangeTransportServiceScope.HubTransport);
+
+                if (this.exchange2013InstallationType != Exchange2013InstallationType.ClientAccessServerRole)
+                {
+                    psInterface.SetTransportAgentPriority(ORF_SMTPRECEIVE_AGENT_IDENTITY, ORF_SMTPRECEIVE_AGENT_PRIORITY, scope);
+                    psInterface.SetTransportAgentPriority(ORF_ROUTING_AGENT_IDENTITY, ORF_ROUTING_AGENT_PRIORITY, scope);
+                }
                 
-                if (this.exchange2013InstallationType != Exchange2013InstallationType.None)
+                if (this.exchange2013InstallationType == Exchange2013InstallationType.Hybrid || this.exchange2013InstallationType == Exchange2013InstallationType.ClientAccessServerRole)
                 {
                     psInterface.SetTransportAgentPriority(ORF_SMTPRECEIVE_AGENT_IDENTITY, ORF_SMTPRECEIVE_AGENT_PRIORITY, ExchangeTransportServiceScope.FrontEndTransport);
                 }

@@ -70,6 +70,7 @@ namespace Rensator.ORF.ExchangeHelper
             if (reg != null)
             {
                 reg.SetValue(REGISTRY_VALUE_ADDRESSES, addresses.ToArray(), RegistryValueKind.MultiString);
+                reg.Close();
             }
             else
             {

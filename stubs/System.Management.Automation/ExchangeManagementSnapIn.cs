@@ -103,7 +103,7 @@ namespace System.Management.Automation
                         break;
                 }
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex) // what a cmdlet fails on, such as an unreadable agent list, is its error
             {
                 errors.Add(new ErrorRecord(ex));
             }

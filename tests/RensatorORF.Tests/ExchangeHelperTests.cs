@@ -128,6 +128,12 @@ namespace Rensator.ORF.Tests
             Assert.Equal(new[] { "Other Agent;Other.Factory;other.dll;True" }, Agents("Hub"));
             Assert.Empty(Agents("FrontEnd"));
             Assert.Equal("OK\nBoth\n", Run("-u", "-o"));
+
+            // A failure in FrontEndTransport is the result, whatever HubTransport does after it.
+            Run("-i");
+            SeedAgents("FrontEnd", RECEIVE + ";f;a.dll;unknown");
+            Assert.StartsWith("ERROR\nCould not uninstall \"" + RECEIVE + "\"", Run("-u", "-o"));
+            Assert.Equal(1, exitCode);
         }
 
         [Fact]
@@ -139,6 +145,9 @@ namespace Rensator.ORF.Tests
 
             Assert.Equal("OK\n" + RECEIVE + ";True;False\n" + SIGNING + ";True;True\n" + ROUTING + ";False;False\n", Run("-s", "-o"));
             Assert.Equal(RECEIVE + ": installed, disabled.\n" + SIGNING + ": installed, enabled.\n" + ROUTING + ": not installed, disabled.\n", Run("-s"));
+
+            SeedAgents("FrontEnd", RECEIVE + ";f;a.dll;unknown");
+            Assert.StartsWith("ERROR\nCould not get the status of the \"" + RECEIVE + "\"", Run("-s", "-o"));
         }
 
         [Theory]
@@ -187,17 +196,24 @@ namespace Rensator.ORF.Tests
             Assert.Equal(new[] { "HealthMailbox1@example.com" }, stored);
         }
 
-        [Fact]
-        public void SetTopPriorityPutsTheReceiveAndRoutingAgentsFirst()
+        [Theory]
+        [InlineData("FrontendTransportRole,HubTransportRole", "Hub", true)]
+        [InlineData("HubTransportRole", "Hub", false)]
+        [InlineData("EdgeTransportRole", "Edge", false)]
+        [InlineData("FrontendTransportRole", null, true)]
+        public void SetTopPriorityPutsTheReceiveAndRoutingAgentsFirst(string roles, string service, bool frontEnd)
         {
-            TestEnvironment.SetRoles("FrontendTransportRole", "HubTransportRole");
-            SeedAgents("Hub", "Other Agent;f;a.dll;True");
+            TestEnvironment.SetRoles(roles.Split(','));
+            SeedAgents(service ?? "Hub", "Other Agent;f;a.dll;True");
             SeedAgents("FrontEnd", "Other Agent;f;a.dll;True");
             Run("-i");
 
             Assert.Equal("OK\n", Run("-o", "-stp"));
-            Assert.Equal(new[] { RECEIVE, ROUTING, "Other Agent", SIGNING }, Agents("Hub").Select(agent => agent.Split(';')[0]));
-            Assert.Equal(new[] { RECEIVE, "Other Agent" }, Agents("FrontEnd").Select(agent => agent.Split(';')[0]));
+            if (service != null)
+            {
+                Assert.Equal(new[] { RECEIVE, ROUTING, "Other Agent", SIGNING }, Agents(service).Select(agent => agent.Split(';')[0]));
+            }
+            Assert.Equal(frontEnd ? new[] { RECEIVE, "Other Agent" } : new[] { "Other Agent" }, Agents("FrontEnd").Select(agent => agent.Split(';')[0]));
         }
 
         [Fact]
