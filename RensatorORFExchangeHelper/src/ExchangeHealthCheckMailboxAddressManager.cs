@@ -31,9 +31,9 @@ namespace Rensator.ORF.ExchangeHelper
 
             // IntPtr.Size is 8 only in a 64-bit process, which then uses the Wow6432Node path,
             // where 32-bit programs' view of this key is stored.
-            bool is64BitOS = (System.IntPtr.Size >= 8);
+            bool is64BitProcess = (System.IntPtr.Size >= 8);
 
-            string subKeyPath = is64BitOS ? REGISTRY_KEY_64BIT_FROM_VIEW : REGISTRY_KEY_32BIT_FROM_VIEW;
+            string subKeyPath = is64BitProcess ? REGISTRY_KEY_64BIT_FROM_VIEW : REGISTRY_KEY_32BIT_FROM_VIEW;
 
             using (RegistryKey reg = Registry.LocalMachine.OpenSubKey(subKeyPath, false))
             {
@@ -42,8 +42,7 @@ namespace Rensator.ORF.ExchangeHelper
                     object val = reg.GetValue(REGISTRY_VALUE_ADDRESSES);
                     if ((val != null) && reg.GetValueKind(REGISTRY_VALUE_ADDRESSES) == RegistryValueKind.MultiString)
                     {
-                        string[] tmpAddresses = (string[])val;
-                        addresses.AddRange(tmpAddresses);
+                        addresses.AddRange((string[])val);
                     }
                 }
             }
@@ -56,9 +55,9 @@ namespace Rensator.ORF.ExchangeHelper
         /// </summary>
         public static void Save(List<string> addresses)
         {
-            bool is64BitOS = (System.IntPtr.Size >= 8);
+            bool is64BitProcess = (System.IntPtr.Size >= 8);
 
-            string subKeyPath = is64BitOS ? REGISTRY_KEY_64BIT_FROM_VIEW : REGISTRY_KEY_32BIT_FROM_VIEW;
+            string subKeyPath = is64BitProcess ? REGISTRY_KEY_64BIT_FROM_VIEW : REGISTRY_KEY_32BIT_FROM_VIEW;
 
             RegistryKey reg = Registry.LocalMachine.OpenSubKey(subKeyPath, true);
             if (reg == null)

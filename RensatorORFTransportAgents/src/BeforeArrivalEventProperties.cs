@@ -38,7 +38,7 @@ namespace Rensator.ORF.TransportAgents
             // Make sure we are dealing with an accepted non-null event argument.
             RcptCommandEventArgs rcptCommand = eventArgs as RcptCommandEventArgs;
             // The type is checked before base.Refresh, so a wrong event type fails with
-            // ArgumentException instead of a null reference in the casts below.
+            // ArgumentException instead of a null reference below.
             if (rcptCommand == null) {
                 throw new System.ArgumentException(
                     string.Format("Invalid object type {0} for refreshing Before Arrival properties.", eventArgs.GetType().Name),
@@ -49,7 +49,7 @@ namespace Rensator.ORF.TransportAgents
             base.Refresh();
 
             // Populate envelopeSender.
-            envelopeSender = (eventArgs as RcptCommandEventArgs).MailItem.FromAddress.ToString();
+            envelopeSender = rcptCommand.MailItem.FromAddress.ToString();
             // A null reverse-path, as used by bounces, arrives as "<>" and is passed on as an
             // empty string.
             if (envelopeSender.Equals("<>", System.StringComparison.OrdinalIgnoreCase)) {
@@ -57,7 +57,7 @@ namespace Rensator.ORF.TransportAgents
             }
 
             // Populate envelopeRecipient.
-            envelopeRecipient = (eventArgs as RcptCommandEventArgs).RecipientAddress.ToString();
+            envelopeRecipient = rcptCommand.RecipientAddress.ToString();
         }
     }
 }

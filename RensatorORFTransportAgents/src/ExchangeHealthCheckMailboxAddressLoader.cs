@@ -35,8 +35,7 @@ namespace Rensator.ORF.TransportAgents
 
                     if ((valueObject != null) && (currentRegistryKey.GetValueKind(REGISTRY_VALUE_ADDRESSES) == RegistryValueKind.MultiString))
                     {
-                        string[] valueStringArray = (string[])valueObject;
-                        addresses.AddRange(valueStringArray);
+                        addresses.AddRange((string[])valueObject);
                     }
                 }
             }           

@@ -24,17 +24,17 @@ namespace Rensator.ORF.TransportAgents
             List<string> collectedOutboundRecipientList = new List<string>();
 
             foreach (EnvelopeRecipient r in e.MailItem.Recipients) {
-                bool isInTransport = false;
+                bool isInCorporation = false;
                 // The lookup uses only the domain part of the address, so the local part never
                 // affects inclusion.
                 AcceptedDomain acceptedDomain = server.AcceptedDomains.Find(r.Address.DomainPart);
                 if (acceptedDomain != null) {
-                    isInTransport = acceptedDomain.IsInCorporation;
+                    isInCorporation = acceptedDomain.IsInCorporation;
                 }
 
                 // Exclude recipients in accepted domains that are inside the organization.
                 // Include recipients in all other accepted domains and in domains that are not accepted.
-                if (acceptedDomain == null || (acceptedDomain != null && !isInTransport)) {
+                if (acceptedDomain == null || (acceptedDomain != null && !isInCorporation)) {
                     collectedOutboundRecipientList.Add(r.Address.ToString());
                 }
             }

@@ -158,9 +158,7 @@ namespace Rensator.ORF.TransportAgents
 
             if (envelopeRecipients != null) {
                 for (int i = 0; i < envelopeRecipients.Count; i++) {
-                    // The 10 here must stay equal to BASE_OFFSET_REPORT_ERROR_ENVELOPERECIPIENTS,
-                    // which sizes the array above.
-                    paramArray[10 + i] = envelopeRecipients[i];
+                    paramArray[BASE_OFFSET_REPORT_ERROR_ENVELOPERECIPIENTS + i] = envelopeRecipients[i];
                 }
             }
             return paramArray;

@@ -24,8 +24,7 @@ namespace Rensator.ORF.TransportAgents
 
         public override RoutingAgent CreateAgent(SmtpServer server)
         {
-            RoutingAgent agent = new VSRoutingAgent(server, runtimeInfo);
-            return agent;
+            return new VSRoutingAgent(server, runtimeInfo);
         }
     }
 }

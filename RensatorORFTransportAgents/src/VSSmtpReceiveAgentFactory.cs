@@ -55,8 +55,7 @@ namespace Rensator.ORF.TransportAgents
 
         public override SmtpReceiveAgent CreateAgent(SmtpServer server)
         {
-            SmtpReceiveAgent agent = new VSSmtpReceiveAgent(server, runtimeInfo, maxEmailSizeBytes);
-            return agent;
+            return new VSSmtpReceiveAgent(server, runtimeInfo, maxEmailSizeBytes);
         }        
     }
 }
